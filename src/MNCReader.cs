@@ -14,11 +14,11 @@ internal class MNCReader {
         DeviceInformation? selectedDevice = null;
         Task.Run(async () => {
             var devices = await DeviceInformation.FindAllAsync(SmartCardReader.GetDeviceSelector());
-            var es = devices.Where(d => {
+            var readers = devices.Where(d => {
                 return !Regex.Match(d.Name, "UICC", RegexOptions.IgnoreCase).Success;
             });
-            if(es.Count() == 1) {
-                selectedDevice = es.First();
+            if(readers.Count() == 1) {
+                selectedDevice = readers.First();
             }
         }).Wait();
         return selectedDevice;
@@ -317,7 +317,7 @@ internal class MNCReader {
         }
     }
 
-    public async Task<byte[]> computeDigitalSinature(SmartCard card, byte[] data) {
+    public async Task<byte[]> ComputeDigitalSignature(SmartCard card, byte[] data) {
         try {
             if(card == null) {
                 throw new MNCException(MNCErrors.CardError, "Cardがオープンされていません。");

@@ -1,16 +1,16 @@
 /*
- * Thrown by MNCReader.Verify for a wrong or blocked PIN; CountOfChange is the number of tries left
+ * Thrown by MNCReader.Verify for a wrong or blocked PIN; RemainingTries is the number of tries left
  * (-1: locked), which the PIN error page shows.
  */
 namespace chwin
 {
     internal class MNCVerifyException : MNCException
     {
-        public int CountOfChange { get; set; }
+        public int RemainingTries { get; set; }
 
-        public MNCVerifyException(MNCErrors error, string? message, byte[] result, int countOfChange) : base(error, message, result)
+        public MNCVerifyException(MNCErrors error, string? message, byte[] result, int remainingTries) : base(error, message, result)
         {
-            CountOfChange = countOfChange;
+            RemainingTries = remainingTries;
         }
     }
 }

@@ -28,7 +28,7 @@ namespace chwin
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Set from ReadMessage before RespondMessage runs; ExecuteCommnad takes the mode from
+        /// Set from ReadMessage before RespondMessage runs; ExecuteCommand takes the mode from
         /// here, not from a parameter.
         /// </summary>
         public MNCRequest? Request { get; set; }
@@ -48,7 +48,7 @@ namespace chwin
         /// </summary>
         private bool messageSent = false;
         /// <summary>
-        /// Passed as the PIN to the card operations in ExecuteCommnad; it is read only after the
+        /// Passed as the PIN to the card operations in ExecuteCommand; it is read only after the
         /// worker gets past lockObject.
         /// </summary>
         public string pwd { get; set; } = "";
@@ -146,7 +146,7 @@ namespace chwin
                     }
                     // Modes 01, 03 and 04 ask for a 4-digit PIN, and 02 asks for 6 to 16 letters
                     // or digits. An unknown mode shows no page, so lockObject is free and
-                    // ExecuteCommnad answers with the invalid-request error.
+                    // ExecuteCommand answers with the invalid-request error.
                     switch (request.Mode)
                     {
                         case "01": // ログイン
@@ -177,14 +177,14 @@ namespace chwin
                     }
                     // Stored so OnCardAdded can detach its handler from this reader.
                     reader = MNCReader.GetReader(device);
-                    await ExecuteCommnad();
+                    await ExecuteCommand();
 
                 }
                 catch (MNCVerifyException ve) // VerifyException
                 {
                     UIInvoke(() =>
                     {
-                        this.ShowPinErrorPage(ve.Message, ve.CountOfChange);
+                        this.ShowPinErrorPage(ve.Message, ve.RemainingTries);
                     });
                 }
                 catch (MNCException mce) //MNCException
@@ -232,7 +232,7 @@ namespace chwin
             });
         }
 
-        public async Task<bool> ExecuteCommnad()
+        public async Task<bool> ExecuteCommand()
         {
             var mnc = new MyNumberCard();
             if (this.device != null)

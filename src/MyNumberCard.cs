@@ -30,7 +30,7 @@ internal class MyNumberCard {
         await reader.Verify(card, pin);
         await reader.SelectEF(card, keyId);
         var digestInfo = reader.RSAPadding.Concat(SHA256.HashData(Convert.FromBase64String(request.Data!))).ToArray();
-        var signature = await reader.computeDigitalSinature(card, digestInfo);
+        var signature = await reader.ComputeDigitalSignature(card, digestInfo);
         var certificate = await reader.ReadDER(card, certificateId);
         return new MNCSignatureResponse {
             Mode = request.Mode,

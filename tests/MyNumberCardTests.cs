@@ -96,10 +96,10 @@ public class MyNumberCardTests
         foreach (var left in new[] { 2, 1, 0 })
         {
             var wrong = await Assert.ThrowsAsync<MNCVerifyException>(() => mnc.RequestLogin(request, smartCard, "0000"));
-            Assert.Equal((MNCErrors.PasswordError, left), (wrong.Error, wrong.CountOfChange));
+            Assert.Equal((MNCErrors.PasswordError, left), (wrong.Error, wrong.RemainingTries));
         }
         var locked = await Assert.ThrowsAsync<MNCVerifyException>(() => mnc.RequestLogin(request, smartCard, "1234"));
-        Assert.Equal((MNCErrors.CardHadLocked, -1), (locked.Error, locked.CountOfChange));
+        Assert.Equal((MNCErrors.CardHadLocked, -1), (locked.Error, locked.RemainingTries));
     }
 
     [Fact]
