@@ -59,7 +59,7 @@ internal class MNCReader {
                 IBuffer result = await connect.TransmitAsync(sendCommand.AsBuffer());
                 byte[] data = APDUResultToByteArray(result);
                 if(!IsAPDUSuccess(data)) {
-                    throw new MNCException(MNCErrors.CardError, string.Format("スマートカードの情報にアクセスできません。"), data);
+                    throw new MNCException(MNCErrors.CardError, "スマートカードの情報にアクセスできません。", data);
                 } else {
                     return true;
                 }
@@ -69,7 +69,7 @@ internal class MNCReader {
         }catch(MNCException x) {
             throw x;
         } catch(Exception e) {
-            throw new MNCException(MNCErrors.CardError, string.Format("スマートカードの情報にアクセスできません。"));
+            throw new MNCException(MNCErrors.CardError, "スマートカードの情報にアクセスできません。");
         }
     }
 
@@ -88,7 +88,7 @@ internal class MNCReader {
                 IBuffer result = await connect.TransmitAsync(sendCommand.AsBuffer());
                 byte[] data = APDUResultToByteArray(result);
                 if(!IsAPDUSuccess(data)) {
-                    throw new MNCException(MNCErrors.CardError, string.Format("公的認証APにアクセスできません。"), data);
+                    throw new MNCException(MNCErrors.CardError, "公的認証APにアクセスできません。", data);
                 } else {
                     return true;
                 }
@@ -98,7 +98,7 @@ internal class MNCReader {
         }catch(MNCException x) {
             throw x;
         } catch(Exception e) {
-            throw new MNCException(MNCErrors.CardError, string.Format("公的認証APにアクセスできません。"));
+            throw new MNCException(MNCErrors.CardError, "公的認証APにアクセスできません。");
         }
     }
 
@@ -118,7 +118,7 @@ internal class MNCReader {
                 IBuffer result = await connect.TransmitAsync(sendCommand.AsBuffer());
                 byte[] data = APDUResultToByteArray(result);
                 if(!IsAPDUSuccess(data)) {
-                    throw new MNCException(MNCErrors.CardError, string.Format("券面入力補助APにアクセスできません。"), data);
+                    throw new MNCException(MNCErrors.CardError, "券面入力補助APにアクセスできません。", data);
                 } else {
                     return true;
                 }
@@ -128,7 +128,7 @@ internal class MNCReader {
         }catch(MNCException x) {
             throw x;
         } catch(Exception e) {
-            throw new MNCException(MNCErrors.CardError, string.Format("券面入力補助APにアクセスできません。"));
+            throw new MNCException(MNCErrors.CardError, "券面入力補助APにアクセスできません。");
         }
     }
 
@@ -172,8 +172,7 @@ internal class MNCReader {
             }
 
             if(IsAPDUSuccess(res)) {
-                 res =(new ArraySegment<byte>(res, 0, res.Length - 2)).ToArray();
-                return res ;
+                return new ArraySegment<byte>(res, 0, res.Length - 2).ToArray();
             } else {
                 throw new MNCException(MNCErrors.CardError, "カードを正しく読みよることができませんでした。", res);
             }
@@ -202,8 +201,7 @@ internal class MNCReader {
             }
 
             if(IsAPDUSuccess(res)) {
-                 res =(new ArraySegment<byte>(res, 0, res.Length - 2)).ToArray();
-                return res ;
+                return new ArraySegment<byte>(res, 0, res.Length - 2).ToArray();
             } else {
                 throw new MNCException(MNCErrors.CardError, "カードを正しく読みよることができませんでした。", res);
             }
@@ -232,8 +230,7 @@ internal class MNCReader {
             }
 
             if(IsAPDUSuccess(res)) {
-                 res =(new ArraySegment<byte>(res, 0, res.Length - 2)).ToArray();
-                return res ;
+                return new ArraySegment<byte>(res, 0, res.Length - 2).ToArray();
             } else {
                 throw new MNCException(MNCErrors.CardError, "カードを正しく読みよることができませんでした。", res);
             }
@@ -250,7 +247,7 @@ internal class MNCReader {
                 throw new MNCException(MNCErrors.CardError, "Cardがオープンされていません。");
             }
             byte[] res = new byte[1];
-            byte[] sendCommand = { 0x00, 0xB0, (byte)(0x00), offset, 0x00 };
+            byte[] sendCommand = { 0x00, 0xB0, 0x00, offset, 0x00 };
 
             SmartCardConnection connect = await card.ConnectAsync();
             try {
@@ -261,8 +258,7 @@ internal class MNCReader {
             }
 
             if(IsAPDUSuccess(res)) {
-                 res =(new ArraySegment<byte>(res, 0, res.Length - 2)).ToArray();
-                return res ;
+                return new ArraySegment<byte>(res, 0, res.Length - 2).ToArray();
             } else {
                 throw new MNCException(MNCErrors.CardError, "カードを正しく読みよることができませんでした。", res);
             }
@@ -294,15 +290,15 @@ internal class MNCReader {
             if(IsAPDUSuccess(res)) {
                 return res;
             } else {
-                if(res[0] == (byte)0x63) {
-                    if(res[1] == (byte)0x00) {
+                if(res[0] == 0x63) {
+                    if(res[1] == 0x00) {
                         throw new MNCVerifyException(MNCErrors.CardLocked, "カードがロックされました。", res, -1);
-                    } else if(res[1] == (byte)0xC0){
+                    } else if(res[1] == 0xC0){
                         throw new MNCVerifyException(MNCErrors.PasswordError, "暗証番号が間違っています。", res, 0);
                     } else if((res[1] & 0xC0) == 0xC0) {
                         throw new MNCVerifyException(MNCErrors.PasswordError, string.Format("暗証番号が間違っています。あと{0}回間違えるとロックされます。", (res[1] & 0x0f)), res, (res[1] & 0x0f));
                     } 
-                } else if(res[0] == (byte)0x69 && res[1] == (byte)0x84){
+                } else if(res[0] == 0x69 && res[1] == 0x84){
                     throw new MNCVerifyException(MNCErrors.CardHadLocked, "カードがロックされています。", res, -1);
                 } else {
                     throw new MNCException(MNCErrors.CardError, "カードを正しく読みよることができませんでした。", res);
@@ -336,8 +332,7 @@ internal class MNCReader {
                 connect.Dispose();
             }
             if(IsAPDUSuccess(res)) {
-                res =(new ArraySegment<byte>(res, 0, res.Length - 2)).ToArray();
-                return res ;
+                return new ArraySegment<byte>(res, 0, res.Length - 2).ToArray();
             } else {
                 throw new MNCException(MNCErrors.CardError, "読み込みが失敗しました", res);
             }
