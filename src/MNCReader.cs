@@ -66,9 +66,9 @@ internal class MNCReader {
             } finally {
                 connect.Dispose();
             }
-        }catch(MNCException x) {
-            throw x;
-        } catch(Exception e) {
+        }catch(MNCException) {
+            throw;
+        } catch(Exception) {
             throw new MNCException(MNCErrors.CardError, "スマートカードの情報にアクセスできません。");
         }
     }
@@ -95,9 +95,9 @@ internal class MNCReader {
             } finally {
                 connect.Dispose();
             }
-        }catch(MNCException x) {
-            throw x;
-        } catch(Exception e) {
+        }catch(MNCException) {
+            throw;
+        } catch(Exception) {
             throw new MNCException(MNCErrors.CardError, "公的認証APにアクセスできません。");
         }
     }
@@ -125,9 +125,9 @@ internal class MNCReader {
             } finally {
                 connect.Dispose();
             }
-        }catch(MNCException x) {
-            throw x;
-        } catch(Exception e) {
+        }catch(MNCException) {
+            throw;
+        } catch(Exception) {
             throw new MNCException(MNCErrors.CardError, "券面入力補助APにアクセスできません。");
         }
     }
@@ -142,13 +142,13 @@ internal class MNCReader {
                 var result = await ReadBinary(card, efId, 4, length[2], length[3]);
                 result = length.Concat(result).ToArray();
                 return result;
-            } catch (MNCException ex) {
-                throw ex;
+            } catch(MNCException) {
+                throw;
             }
 
-        } catch (MNCException e2) {
-            throw e2;
-        } catch (Exception e) {
+        } catch(MNCException) {
+            throw;
+        } catch(Exception) {
             throw new MNCException(MNCErrors.CardError, "カードの読み取りに失敗しました。");
         }
     }
@@ -176,9 +176,9 @@ internal class MNCReader {
             } else {
                 throw new MNCException(MNCErrors.CardError, "カードを正しく読みよることができませんでした。", res);
             }
-        }catch(MNCException x) {
-            throw x;
-        } catch(Exception e) {
+        }catch(MNCException) {
+            throw;
+        } catch(Exception) {
             throw new MNCException(MNCErrors.CardError, "カードの読み取りに失敗しました。");
         }
     }
@@ -205,9 +205,9 @@ internal class MNCReader {
             } else {
                 throw new MNCException(MNCErrors.CardError, "カードを正しく読みよることができませんでした。", res);
             }
-        }catch(MNCException x) {
-            throw x;
-        } catch(Exception e) {
+        }catch(MNCException) {
+            throw;
+        } catch(Exception) {
             throw new MNCException(MNCErrors.CardError, "カードの読み取りに失敗しました。");
         }
     }
@@ -234,9 +234,9 @@ internal class MNCReader {
             } else {
                 throw new MNCException(MNCErrors.CardError, "カードを正しく読みよることができませんでした。", res);
             }
-        }catch(MNCException x) {
-            throw x;
-        } catch(Exception e) {
+        }catch(MNCException) {
+            throw;
+        } catch(Exception) {
             throw new MNCException(MNCErrors.CardError, "カードの読み取りに失敗しました。");
         }
     }
@@ -262,9 +262,9 @@ internal class MNCReader {
             } else {
                 throw new MNCException(MNCErrors.CardError, "カードを正しく読みよることができませんでした。", res);
             }
-        }catch(MNCException x) {
-            throw x;
-        } catch(Exception e) {
+        }catch(MNCException) {
+            throw;
+        } catch(Exception) {
             throw new MNCException(MNCErrors.CardError, "カードの読み取りに失敗しました。");
         }
     }
@@ -306,9 +306,9 @@ internal class MNCReader {
                 return res;
             }
             
-        }catch(MNCException x) {
-            throw x;
-        } catch(Exception e) {
+        }catch(MNCException) {
+            throw;
+        } catch(Exception) {
             throw new MNCException(MNCErrors.CardError, "カードの読み取りに失敗しました。");
         }
     }
@@ -336,9 +336,9 @@ internal class MNCReader {
             } else {
                 throw new MNCException(MNCErrors.CardError, "読み込みが失敗しました", res);
             }
-        }catch(MNCException x) {
-            throw x;
-        } catch(Exception e) {
+        }catch(MNCException) {
+            throw;
+        } catch(Exception) {
             throw new MNCException(MNCErrors.CardError, "カードの読み取りに失敗しました。");
         }
     }
