@@ -224,7 +224,7 @@ namespace chwin
         {
             if (device != null && reader != null)
             {
-                reader.CardAdded -= new Windows.Foundation.TypedEventHandler<Windows.Devices.SmartCards.SmartCardReader, Windows.Devices.SmartCards.CardAddedEventArgs>(this.OnCardAdded);
+                reader.CardAdded -= this.OnCardAdded;
             }
             Application.Current.Dispatcher.Invoke(() =>
             {
@@ -246,7 +246,7 @@ namespace chwin
                 // and searches again; it repeats while no card is found.
                 while (card == null) //見つかるまでループ
                 {
-                    cardReader.CardAdded += new Windows.Foundation.TypedEventHandler<Windows.Devices.SmartCards.SmartCardReader, Windows.Devices.SmartCards.CardAddedEventArgs>(this.OnCardAdded);
+                    cardReader.CardAdded += this.OnCardAdded;
                     this.UIInvoke(() =>
                     {
                         ShowWaitCardPage();
@@ -254,7 +254,7 @@ namespace chwin
                     lock (cardLock)
                     {
                     }
-                    cardReader.CardAdded -= new Windows.Foundation.TypedEventHandler<Windows.Devices.SmartCards.SmartCardReader, Windows.Devices.SmartCards.CardAddedEventArgs>(this.OnCardAdded);
+                    cardReader.CardAdded -= this.OnCardAdded;
                     this.card = MNCReader.FindCard(cardReader); //カードの取得
                 }
                 MNCResponseBase message;
