@@ -1,9 +1,7 @@
 /*
- * Stand-in, off Windows, for Windows.Devices.SmartCards.SmartCardReader and CardAddedEventArgs: a
- * test attaches a named reader and inserts a card (a simulated SmartCard), which raises CardAdded.
+ * Stand-in, off Windows, for Windows.Devices.SmartCards.SmartCardReader: a test attaches a named
+ * reader and inserts a card (a simulated SmartCard).
  */
-using Windows.Foundation;
-
 namespace Windows.Devices.SmartCards;
 
 public class SmartCardReader
@@ -13,8 +11,6 @@ public class SmartCardReader
 
     public string Name { get; }
     public string Id { get; } = Guid.NewGuid().ToString();
-
-    public event TypedEventHandler<SmartCardReader, CardAddedEventArgs>? CardAdded;
 
     private SmartCardReader(string name)
     {
@@ -30,19 +26,11 @@ public class SmartCardReader
 
     public static void DetachAll() => Attached.Clear();
 
-    public void Insert(SmartCard card)
-    {
-        cards.Add(card);
-        CardAdded?.Invoke(this, new CardAddedEventArgs());
-    }
+    public void Insert(SmartCard card) => cards.Add(card);
 
     public static string GetDeviceSelector() => "SmartCardReader";
 
     public static Task<SmartCardReader?> FromIdAsync(string id) => Task.FromResult(Attached.FirstOrDefault(r => r.Id == id));
 
     public Task<IReadOnlyList<SmartCard>> FindAllCardsAsync() => Task.FromResult<IReadOnlyList<SmartCard>>(cards.ToList());
-}
-
-public class CardAddedEventArgs
-{
 }

@@ -1,14 +1,9 @@
 /*
- * Stand-in, off Windows, for the WinRT plumbing that MNCReader uses: Windows.Foundation's
- * TypedEventHandler, Windows.Storage.Streams' IBuffer, and the byte[]/IBuffer/Stream conversions
- * of System.Runtime.InteropServices.WindowsRuntime. A buffer here is a byte array.
+ * Stand-in, off Windows, for the WinRT plumbing that MNCReader uses: Windows.Storage.Streams'
+ * IBuffer, and the byte[]/IBuffer/Stream conversions of System.Runtime.InteropServices.WindowsRuntime.
+ * A buffer here is a byte array.
  */
 using Windows.Storage.Streams;
-
-namespace Windows.Foundation
-{
-    public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);
-}
 
 namespace Windows.Storage.Streams
 {
